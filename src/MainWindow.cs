@@ -117,10 +117,10 @@ namespace MotorSkill
         private static ReaderWriterLockSlim touchScreenStreamLock = new ReaderWriterLockSlim();
 
         /// <summary>
-        /// The array is fixed in size and strokesCount is never reset. A session therefore holds at
-        /// most maxStrokes strokes across all trials.
+        /// The list grows with every stroke and strokesCount is never reset, so the strokes of all
+        /// trials are kept; maxStrokes is only the starting capacity.
         /// </summary>
-        private List<Point>[] strokes = new List<Point>[maxStrokes];
+        private List<List<Point>> strokes = new List<List<Point>>(maxStrokes);
 
         private int strokesCount = 0;
 
@@ -320,7 +320,7 @@ namespace MotorSkill
                 VerticalAlignment = VerticalAlignment.Stretch,
             };
             Canvas.SetLeft(imgModel, 0* deltaWidth);
-            Canvas.SetTop(imgModel, 1*deltaWidth);
+            Canvas.SetTop(imgModel, 1*deltaHeight);
             root.Children.Add(imgModel);
 
             // Word
@@ -688,7 +688,7 @@ namespace MotorSkill
             // A new stroke always takes the next free slot, even when no gesture file is open.
             // Touches between trials therefore still use up slots.
             indexOfStroke[args.TouchDevice.Id] = strokesCount;
-            strokes[strokesCount] = new List<Point>();
+            strokes.Add(new List<Point>());
             // The first point of every stroke is stored, so onTouchMove can always read Last() for
             // the stroke.
             addTouchScreenDataFrameToStroke(args.GetTouchPoint(this), strokesCount,ExperimentConfig.getMsDateTime());
@@ -982,6 +982,12 @@ namespace MotorSkill
 
         private void startEyeTrackerTesting()
         {
+            // A replay still running is stopped and its ellipse removed before a new one starts.
+            if (eyeTrackerTesting_timer != null)
+            {
+                eyeTrackerTesting_timer.Stop();
+                root.Children.Remove(eyeTrackerTesting_ellipse);
+            }
             eyeTrackerTesting_ellipse = new System.Windows.Shapes.Ellipse();
             eyeTrackerTesting_ellipse.Width = 150;
             eyeTrackerTesting_ellipse.Height = 150;
@@ -1112,11 +1118,13 @@ namespace MotorSkill
                 if (eegDataStream.GetContinousInvalidUserCounter() > 25)
                 {
                     this.log("error", "Failure: userID was invalid more than 25 times in a row; something is wrong with the handset access subsystem!");
+                    eegDataStream.Close();
                     return false;
                 }
                 if (eegDataStream.GetContinousNullDataPacksCounter() > 25)
                 {
                     this.log("error", "Failure: data packs were null more than 25 times in a row; something is wrong with the handset pooling!");
+                    eegDataStream.Close();
                     return false;
                 }
                 eegDataStream.Close();
