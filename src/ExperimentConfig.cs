@@ -32,7 +32,7 @@ namespace MotorSkill
 
             // One slot per condition and repetition, e.g. 3 conditions with 4 trials each gives 12
             // trials.
-            trials = new Trial[(numberOfConditions) * trialsPerCondition];
+            trials = new Trial[trialSize];
 
             for (int i = 0; i < numberOfConditions; i++)
             {
@@ -139,8 +139,8 @@ namespace MotorSkill
         public static string convertObjectToXML(object dataFrame) 
         {
             
-            XmlDocument dataXmlTest = new XmlDocument();
-            XmlElement dataXMLEl = dataXmlTest.CreateElement(dataFrame.GetType().Name);                     
+            XmlDocument dataXmlDocument = new XmlDocument();
+            XmlElement dataXMLEl = dataXmlDocument.CreateElement(dataFrame.GetType().Name);                     
 
             PropertyInfo[] properties = dataFrame.GetType().GetProperties();
            
@@ -172,28 +172,28 @@ namespace MotorSkill
             string dataType = dataXML.Name.LocalName;
             // Type.GetType with a bare name only finds types in the calling assembly or mscorlib;
             // an unknown name returns null and GetFields then throws.
-            Type rtn = Type.GetType(namespaceName + "." + dataType);
+            Type type = Type.GetType(namespaceName + "." + dataType);
 
 
             
             // For auto-properties the fields are the compiler backing fields, so field order
             // follows property declaration order.
-            FieldInfo[] infos = rtn.GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+            FieldInfo[] fields = type.GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
 
-            int length = infos.Count();
-            IEnumerable<XAttribute> valueString = dataXML.Attributes();
-            int length2 = valueString.Count();
-            object[] array = new object[length2];
+            int fieldCount = fields.Count();
+            IEnumerable<XAttribute> attributes = dataXML.Attributes();
+            int attributeCount = attributes.Count();
+            object[] values = new object[attributeCount];
             // Pairs the n-th field with the n-th attribute, so attributes must appear in the same
             // order as the fields and there must be at least as many attributes as fields.
-            for (int n = 0; n < length; n++)
+            for (int n = 0; n < fieldCount; n++)
             {
-                TypeConverter converter = TypeDescriptor.GetConverter(infos[n].FieldType);
+                TypeConverter converter = TypeDescriptor.GetConverter(fields[n].FieldType);
                  
-                array[n] = converter.ConvertFromString(valueString.ElementAt(n).Value);
+                values[n] = converter.ConvertFromString(attributes.ElementAt(n).Value);
             }
             
-            return Activator.CreateInstance(rtn, array);
+            return Activator.CreateInstance(type, values);
             
         }
 
@@ -205,11 +205,11 @@ namespace MotorSkill
         {
             string dataString = "";
             XElement dataXML = XElement.Parse(lineXML);
-            IEnumerable<XAttribute> valueString = dataXML.Attributes();
-            int length2 = valueString.Count();
-            for (int n = 0; n < length2; n++)
+            IEnumerable<XAttribute> attributes = dataXML.Attributes();
+            int attributeCount = attributes.Count();
+            for (int n = 0; n < attributeCount; n++)
             {
-                dataString += valueString.ElementAt(n).Value + ";";              
+                dataString += attributes.ElementAt(n).Value + ";";              
             }
 
             return dataString;
