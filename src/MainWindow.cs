@@ -237,7 +237,7 @@ namespace MotorSkill
             {
                 MicrophoneDataStream.testAvailability();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 tbkMicrophoneState.Foreground = errorStateColor;
                 isMicrophoneAvailable = false;
@@ -261,7 +261,7 @@ namespace MotorSkill
             {
                 testTouchScreenAvailability();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 tbkTouchScreenState.Foreground = errorStateColor;
                 isTouchScreenAvailable = false;
@@ -285,7 +285,7 @@ namespace MotorSkill
             {
                 EyeTrackerDataStream.testAvailability();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 tbkEyeTrackerState.Foreground = errorStateColor;
                 isEyeTrackerAvailable = false;
@@ -528,7 +528,6 @@ namespace MotorSkill
             Trial trial = experimentConfig.trials[experimentCounter];
             // change image
             BitmapImage bitMapImg = new BitmapImage(new Uri(imagesPath + trial.condition.image, UriKind.Relative));
-            double dpiImage = bitMapImg.Height;
             imgModel.Source = bitMapImg;
             lbWord.Content = trial.condition.word;
             // set image, on
@@ -541,7 +540,6 @@ namespace MotorSkill
 
         private void runActivePhase()
         {
-            Trial trial = experimentConfig.trials[experimentCounter];
             // set image, off
             imgModel.Visibility = Visibility.Hidden;
             // set label, off
@@ -719,18 +717,18 @@ namespace MotorSkill
                 // The gap is split into one more step than there are intermediate points, so the
                 // last step lands on the current point. For example, 30 ms with 2 intermediate
                 // points gives steps of 10 ms, at +10 and +20, and the current point comes at +30.
-                double stepinterval = (timeinterval * 1.0) / (ipoints.Count + 1);
+                double stepinterval = timeinterval / (ipoints.Count + 1);
                 foreach (TouchPoint tp in ipoints)
                 {
                     drawTouchPoint(tp, strokeIndex);
                     timestamp += stepinterval;
                     // The cast to long truncates the estimated time to whole milliseconds.
-                    addTouchScreenDataFrameToStroke(tp, indexOfStroke[id], (long)timestamp);
+                    addTouchScreenDataFrameToStroke(tp, strokeIndex, (long)timestamp);
                 }
                 // draw latest touch
                 drawTouchPoint(args.GetTouchPoint(this), strokeIndex);
                 // save latest touch
-                addTouchScreenDataFrameToStroke(args.GetTouchPoint(this), indexOfStroke[id], ExperimentConfig.getMsDateTime());
+                addTouchScreenDataFrameToStroke(args.GetTouchPoint(this), strokeIndex, ExperimentConfig.getMsDateTime());
             }
         }
 
