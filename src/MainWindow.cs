@@ -1111,21 +1111,20 @@ namespace MotorSkill
                 // Blocks the calling thread for 4 seconds while the headset streams data. At
                 // start-up this delays the window.
                 Thread.Sleep(4000);
+                // Closing only stops the polling, so the counters can still be read below.
+                eegDataStream.Close();
                 // More than 25 invalid user ids in a row, or more than 25 null packs in a row,
                 // during the wait counts as unavailable.
                 if (eegDataStream.GetContinousInvalidUserCounter() > 25)
                 {
                     this.log("error", "Failure: userID was invalid more than 25 times in a row; something is wrong with the handset access subsystem!");
-                    eegDataStream.Close();
                     return false;
                 }
                 if (eegDataStream.GetContinousNullDataPacksCounter() > 25)
                 {
                     this.log("error", "Failure: data packs were null more than 25 times in a row; something is wrong with the handset pooling!");
-                    eegDataStream.Close();
                     return false;
                 }
-                eegDataStream.Close();
             }
             catch (Exception e)
             {
