@@ -117,12 +117,10 @@ namespace MotorSkill
         private static ReaderWriterLockSlim touchScreenStreamLock = new ReaderWriterLockSlim();
 
         /// <summary>
-        /// The list grows with every stroke and strokesCount is never reset, so the strokes of all
-        /// trials are kept; maxStrokes is only the starting capacity.
+        /// The list grows with every stroke and is never cleared, so the strokes of all trials are
+        /// kept and a stroke's index is its id; maxStrokes is only the starting capacity.
         /// </summary>
         private List<List<Point>> strokes = new List<List<Point>>(maxStrokes);
-
-        private int strokesCount = 0;
 
         /// <summary>
         /// Maps each touch device id to the slot of the stroke it is drawing. This lets several
@@ -685,12 +683,12 @@ namespace MotorSkill
         {
             // A new stroke always takes the next free slot, even when no gesture file is open.
             // Touches between trials therefore still use up slots.
-            indexOfStroke[args.TouchDevice.Id] = strokesCount;
+            int strokeIndex = strokes.Count;
+            indexOfStroke[args.TouchDevice.Id] = strokeIndex;
             strokes.Add(new List<Point>());
             // The first point of every stroke is stored, so onTouchMove can always read Last() for
             // the stroke.
-            addTouchScreenDataFrameToStroke(args.GetTouchPoint(this), strokesCount,ExperimentConfig.getMsDateTime());
-            strokesCount++;
+            addTouchScreenDataFrameToStroke(args.GetTouchPoint(this), strokeIndex,ExperimentConfig.getMsDateTime());
         }
 
         private void onTouchUp(object sender, TouchEventArgs args)
